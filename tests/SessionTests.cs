@@ -123,6 +123,37 @@ namespace IxriRia.DebugViewer.Tests {
         }
     }
 
+    public class PortListTests {
+        [Fact]
+        public void GetPortsListsWorkingCh340sByPort() {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllLines(Path.Combine(folder, "Win32_PnPEntity.txt"), new[] {
+                "Name\tPNPDeviceID\tConfigManagerErrorCode\tPresent",
+                "USB-SERIAL CH340 (COM7)\tUSB\\VID_1A86&PID_7523\\A\t0\tTrue",
+                "USB-SERIAL CH340 (com3)\tUSB\\VID_1A86&PID_7523&MI_00\\B\t0\t",
+                "USB-SERIAL CH340 (COM4)\tUSB\\VID_1A86&PID_7523\\C\t28\tTrue",
+                "USB-SERIAL CH340 (COM10)\tUSB\\VID_1A86&PID_7523\\D\t\tTrue",
+                "USB-SERIAL CH340\tUSB\\VID_1A86&PID_7523\\E\t0\tTrue",
+                "USB-SERIAL CH340 (COM5)\tUSB\\VID_1A86&PID_7523\\F\t0\tFalse",
+                "USB-SERIAL CH340 (COM6)\tUSB\\VID_1A86&PID_7523\\G\t45\tTrue",
+                "USB-SERIAL CH340 (COM8)\tUSB\\VID_1A86&PID_75231\\H\t0\tTrue",
+                "USB-SERIAL CH340 (COM9)\tusb\\vid_1a86&pid_7523\\a\t0\tTrue",
+                "FTDI (COM2)\tUSB\\VID_0403&PID_6001\\I\t0\tTrue",
+            });
+            string previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try {
+                var ports = DebugSerialSession.GetPorts();
+                Assert.Equal(new[] { "COM3", "COM7" }, ports.ConvertAll(p => p.Port));
+                Assert.Equal("USB-SERIAL CH340 (com3)", ports[0].ToString());
+            } finally {
+                Environment.CurrentDirectory = previous;
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+
     public class Ch340DriverTests {
         static DriverInstallResult Evaluate(params object[] pairs) {
             var devices = new List<KeyValuePair<string, int>>();
