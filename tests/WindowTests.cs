@@ -14,12 +14,13 @@ namespace IxriRia.DebugViewer.Tests {
         T Get<T>(string name) {
             return (T)typeof(DebugWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
         }
-        void Call(string name, params object[] args) {
-            var types = Array.ConvertAll(args, a => a == null ? typeof(EventArgs) : a.GetType());
-            if (name == "Tick") types = new[] { typeof(object), typeof(EventArgs) };
+        void Call(string name, Type[] types, params object[] args) {
             typeof(DebugWindow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, types, null).Invoke(window, args);
         }
-        void Feed(string text) { Call("Feed", Encoding.UTF8.GetBytes(text)); Call("Tick", null, EventArgs.Empty); }
+        void Feed(string text) {
+            Call("Feed", new[] { typeof(byte[]) }, Encoding.UTF8.GetBytes(text));
+            Call("Tick", new[] { typeof(object), typeof(EventArgs) }, null, EventArgs.Empty);
+        }
         List<string> Shown() { return Get<List<StoredLine>>("visible").ConvertAll(l => l.Text); }
         const string Sample = "I (1) boot: one\r\nW (2) app: Two\r\nE (3) app: three\r\n";
 

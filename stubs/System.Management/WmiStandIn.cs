@@ -52,12 +52,7 @@ namespace System.Management
                     continue;
                 var answer = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (string name in selected)
-                {
-                    if (name == "*")
-                        answer = values;
-                    else
-                        answer[name] = values.ContainsKey(name) ? values[name] : null;
-                }
+                    answer[name] = values.ContainsKey(name) ? values[name] : null;
                 instances.Add(new ManagementObject(answer));
             }
             return new ManagementObjectCollection(instances);
