@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -68,6 +71,35 @@ namespace IxriRia.DebugViewer.Tests {
             Assert.StartsWith("View paused", Get<Label>("counter").Text);
             pause.Checked = false;
             Assert.Equal(4, Shown().Count);
+        }
+
+        [Fact]
+        public void CopyLinesPutsTheSelectedLinesOnTheClipboard() {
+            Feed(Sample);
+            var log = Get<LogList>("log");
+            // Mono's list view keeps no selection until its handle exists.
+            _ = log.Handle;
+            log.SelectedIndices.Add(0);
+            log.SelectedIndices.Add(2);
+            Call("CopyLines", Type.EmptyTypes);
+            Assert.Equal("I (1) boot: one" + Environment.NewLine + "E (3) app: three" + Environment.NewLine, Clipboard.GetText());
+        }
+
+        [Fact]
+        public void PreviewWritesAScreenshotOfTheWindow() {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            string viewer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxriRiaDebug.exe");
+            // The built viewer runs under the Mono that runs the tests, in the same display.
+            var process = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
+                "\"" + viewer + "\" --preview \"" + file + "\"") { UseShellExecute = false });
+            try {
+                Assert.True(process.WaitForExit(30000));
+                Assert.Equal(0, process.ExitCode);
+                using (var image = new Bitmap(file)) Assert.Equal(window.Size, image.Size);
+            } finally {
+                if (!process.HasExited) process.Kill();
+                File.Delete(file);
+            }
         }
 
         [Fact]
