@@ -30,7 +30,7 @@ namespace IxriRia.DebugViewer {
             }
             value.X += 4;
             value.Width -= 4;
-            TextRenderer.DrawText(graphics, Convert.ToString(SelectedItem), Font, value, ForeColor,
+            TextRenderer.DrawText(graphics, Text, Font, value, ForeColor,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
     }

@@ -266,7 +266,7 @@ namespace IxriRia.DebugViewer
                 using (Brush background = new SolidBrush(PanelColor)) args.Graphics.FillRectangle(background, args.Bounds);
                 // An index below zero happens when the closed box itself is being drawn. In that
                 // case the selected item is drawn.
-                string text = args.Index >= 0 ? Convert.ToString(box.Items[args.Index]) : Convert.ToString(box.SelectedItem);
+                string text = args.Index >= 0 ? box.GetItemText(box.Items[args.Index]) : box.Text;
                 TextRenderer.DrawText(args.Graphics, text, box.Font, args.Bounds, Color.White,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 if ((args.State & DrawItemState.Focus) != 0) args.DrawFocusRectangle();
