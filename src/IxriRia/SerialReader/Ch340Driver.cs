@@ -105,10 +105,10 @@ namespace IxriRia.SerialReader
                 {
                     var principal = new WindowsPrincipal(identity);
                     if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
-                        return 1;
+                        return (int)DriverInstallResult.Failed;
                 }
                 if (!SupportedWindows())
-                    return 50;
+                    return (int)DriverInstallResult.Unsupported;
                 var eligibility = GetEligibility();
                 if (eligibility != DriverInstallResult.Success)
                     return (int)eligibility;
@@ -118,7 +118,7 @@ namespace IxriRia.SerialReader
                 // The GUID makes the name unique; any existing entry stops the helper rather than
                 // reusing a folder it does not own.
                 if (Directory.Exists(directory) || File.Exists(directory))
-                    return 1;
+                    return (int)DriverInstallResult.Failed;
                 var security = new DirectorySecurity();
                 // Inherited access is dropped, so only SYSTEM and Administrators can reach the
                 // folder and the files in it.
@@ -135,7 +135,7 @@ namespace IxriRia.SerialReader
                 // A reparse point at the new path would let the files be written somewhere else,
                 // so extraction stops.
                 if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0)
-                    return 1;
+                    return (int)DriverInstallResult.Failed;
                 // This is set only after the reparse check, so cleanup never touches a path that
                 // was not made here.
                 createdDirectory = directory;
@@ -151,7 +151,7 @@ namespace IxriRia.SerialReader
                     using (var source = assembly.GetManifestResourceStream("IxriRia.Driver." + Files[index, 0]))
                     {
                         if (source == null)
-                            return 1;
+                            return (int)DriverInstallResult.Failed;
                         // CreateNew fails if a file already exists, so a file placed there
                         // beforehand cannot be used in place of the bundled one.
                         using (var target = new FileStream(path, FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096,
@@ -167,7 +167,7 @@ namespace IxriRia.SerialReader
                         // compared ordinally after writing.
                         string hash = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
                         if (!string.Equals(hash, Files[index, 1], StringComparison.Ordinal))
-                            return 1;
+                            return (int)DriverInstallResult.Failed;
                     }
                 }
                 // The check runs again after the files are unpacked, so a device change during
@@ -192,17 +192,17 @@ namespace IxriRia.SerialReader
                 using (var process = Process.Start(psi))
                 {
                     if (process == null)
-                        return 1;
+                        return (int)DriverInstallResult.Failed;
                     process.WaitForExit();
                     int code = process.ExitCode;
                     // pnputil returns 0 for success and 3010 when a reboot is needed; every other
-                    // code becomes 1.
-                    return code == 0 || code == 3010 ? code : 1;
+                    // code becomes Failed.
+                    return code == 0 || code == 3010 ? code : (int)DriverInstallResult.Failed;
                 }
             }
             catch
             {
-                return 1;
+                return (int)DriverInstallResult.Failed;
             }
             finally
             {
