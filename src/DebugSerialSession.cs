@@ -363,14 +363,12 @@ internal sealed class DebugSerialSession : IDisposable
     }
     private sealed class NativePort : IDebugSerialPort
     {
-        private readonly SerialPort port; private Action<string> error;
+        private readonly SerialPort port;
         /// <summary>
-        /// A lock-free add and remove. ErrorReceived fires on a thread-pool thread, so the handler
-        /// list is swapped with CompareExchange.
+        /// ErrorReceived fires on a thread-pool thread; a field-like event's add and remove are
+        /// thread-safe.
         /// </summary>
-        public event Action<string> Error { add{Action<string> old=error,next; do{old=error;next=(Action<string>)Delegate.Combine(old,value);}while(old!=
-            System.Threading.Interlocked.CompareExchange(ref error,next,old));} remove{Action<string> old=error,next; do{old=error;next=(Action<string>)Delegate.Remove(old,value);}while(old!=
-            System.Threading.Interlocked.CompareExchange(ref error,next,old));}}
+        public event Action<string> Error;
         internal NativePort(string name, int speed)
         {
             port = new SerialPort(name, speed, Parity.None, 8, StopBits.One);
@@ -396,7 +394,7 @@ internal sealed class DebugSerialSession : IDisposable
                 default: message = args.EventType.ToString(); break;
             }
             // A local copy is used so a concurrent unsubscribe cannot cause a null call.
-            var callback = error; if (callback != null) callback(message);
+            var callback = Error; if (callback != null) callback(message);
         }
         /// <summary>
         /// The handler is detached before disposing so no error is raised after close.
