@@ -333,17 +333,13 @@ namespace IxriRia.DebugViewer
         {
             // Feed can be called from the session's reader and from OnShown, and Tick flushes the
             // decoder. All decoder access and lastReceiveTicks therefore go through decoderGate.
-            bool lockTaken = false;
-            try { Monitor.Enter(decoderGate, ref lockTaken); decoder.Feed(bytes, count); lastReceiveTicks = DateTime.UtcNow.Ticks; }
-            finally { if (lockTaken) Monitor.Exit(decoderGate); }
+            lock (decoderGate) { decoder.Feed(bytes, count); lastReceiveTicks = DateTime.UtcNow.Ticks; }
         }
 
         private void OnTransportStatus(DebugStatus state)
         {
-            bool lockTaken = false;
-            try
+            lock (decoderGate)
             {
-                Monitor.Enter(decoderGate, ref lockTaken);
                 // A partly decoded line is flushed when the session marks a stream boundary or
                 // when a connected stream drops. Without this, the bytes held over from the old
                 // stream would be joined onto the first line of the next one.
@@ -359,7 +355,6 @@ namespace IxriRia.DebugViewer
                     lastTransportMessage = state.Message;
                 }
             }
-            finally { if (lockTaken) Monitor.Exit(decoderGate); }
             // This only hands the state over. The UI controls are updated from Tick on the UI
             // thread, and only the latest state is kept, so states that arrive between ticks are
             // dropped.
@@ -372,17 +367,14 @@ namespace IxriRia.DebugViewer
             // nextPortRefresh. It is not polled while the drop-down is open, since replacing items
             // would close it or change the selection under the user.
             if (session != null && !ports.DroppedDown && DateTime.UtcNow >= nextPortRefresh) RefreshPorts();
-            bool lockTaken = false;
-            try
+            lock (decoderGate)
             {
-                Monitor.Enter(decoderGate, ref lockTaken);
                 // Once no bytes have arrived for 5,000,000 ticks (0.5 s, at 10,000 ticks per
                 // millisecond), a line still waiting for its terminator is pushed out. This way a
                 // prompt or an unfinished last line still shows up. Setting the ticks back to zero
                 // stops this from repeating until new bytes arrive.
                 if (lastReceiveTicks != 0 && DateTime.UtcNow.Ticks - lastReceiveTicks >= 5000000) { decoder.FlushPartial(); lastReceiveTicks = 0; }
             }
-            finally { if (lockTaken) Monitor.Exit(decoderGate); }
             DebugStatus state;
             lock (statusGate) { state = pendingStatus; pendingStatus = null; }
             if (state != null)
@@ -666,9 +658,7 @@ namespace IxriRia.DebugViewer
             closing = true;
             timer.Stop();
             if (session != null) session.Dispose();
-            bool lockTaken = false;
-            try { Monitor.Enter(decoderGate, ref lockTaken); decoder.Flush(); }
-            finally { if (lockTaken) Monitor.Exit(decoderGate); }
+            lock (decoderGate) decoder.Flush();
             history.Dispose();
             timer.Dispose();
             tips.Dispose();
