@@ -20,11 +20,12 @@ namespace IxriRia.DebugViewer {
         }
 
         protected override void WndProc(ref Message message) {
-            // Only line, page and thumb-drag commands count as user scrolling, so automatic
+            // Only line-up, page-up and thumb-drag commands count as user scrolling, so automatic
             // scrolls do not raise ManualScroll.
             if (message.Msg == 0x115) {
-                int command = (int)(message.WParam.ToInt64() & 0xFFFF);
-                if ((command == 0 || command == 2 || command == 4 || command == 5) && ManualScroll != null) {
+                ScrollEventType command = (ScrollEventType)(message.WParam.ToInt64() & 0xFFFF);
+                if ((command == ScrollEventType.SmallDecrement || command == ScrollEventType.LargeDecrement
+                    || command == ScrollEventType.ThumbPosition || command == ScrollEventType.ThumbTrack) && ManualScroll != null) {
                     ManualScroll();
                 }
             }
