@@ -226,11 +226,10 @@ internal sealed class DebugSerialSession : IDisposable
                         openedPort = candidate.Port; lock (gate) driverRequested = false;
                         Publish("Connecting to " + openedPort + "…", openedPort, false, false);
                         port = createPort(openedPort, speed); openedGeneration = version;
-                        long connectionGeneration = version;
                         // Each opened port gets a fresh connection id, so Error events raised by
                         // an older, already closed port are ignored.
                         long openedConnectionId; lock (gate){openedConnectionId = ++nextConnectionId; currentConnectionId = openedConnectionId; pendingError = null; }
-                        port.Error += message => { lock(gate){ if(disposed||!wantConnection||currentConnectionId!=openedConnectionId||generation!=connectionGeneration) return; pendingError = message; ++errorCount; } };
+                        port.Error += message => { lock(gate){ if(disposed||!wantConnection||currentConnectionId!=openedConnectionId||generation!=version) return; pendingError = message; ++errorCount; } };
                         if (!Current(version)) { ClosePort(port); port = null; continue; }
                         port.Open(); if (!Current(version)) { ClosePort(port); port = null; continue; }
                         lock (gate)
