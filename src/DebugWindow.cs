@@ -14,7 +14,7 @@ namespace IxriRia.DebugViewer
     internal sealed class DebugWindow : Form
     {
         /// <summary>
-        /// This holds up to 20000 lines and about 4000000 of a second limit. The Trimmed count in
+        /// This holds up to 20000 lines and about 4000000 characters. The Trimmed count in
         /// the footer reports lines that have been dropped from this buffer.
         /// </summary>
         private readonly LogBuffer history = new LogBuffer(20000, 4000000);
