@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 
 namespace IxriRia.DebugViewer {
     internal sealed class DarkComboBox : ComboBox {

@@ -1,5 +1,4 @@
 using System;
-using System.Management;
 namespace IxriRia.DebugViewer {
     internal sealed class DebugPort {
         internal String Port;
